@@ -344,8 +344,8 @@ namespace AnelMago
                     if (mf == null || mf.sharedMesh == null || mf.GetComponent<MeshRenderer>() == null) continue;
                     // Size is the half-diagonal of the mesh bounds; only meshes with a renderer
                     // count.
-                    float raio = mf.sharedMesh.bounds.extents.magnitude;
-                    if (joia == null || raio > maiorRaio) { joia = mf; maiorRaio = raio; }
+                    float raioDaMalha = mf.sharedMesh.bounds.extents.magnitude;
+                    if (joia == null || raioDaMalha > maiorRaio) { joia = mf; maiorRaio = raioDaMalha; }
                 }
                 if (joia == null)
                 {

@@ -222,4 +222,19 @@ namespace AnelMago
             golpe.m_damage.Modify(1f - Tank.Reducao(Player.m_localPlayer));
         }
     }
+
+    // fraqueza do Tank: a criatura com o efeito recebe mais dano de qualquer jogador até ele acabar
+    [HarmonyPatch(typeof(Character), "Damage")]
+    public static class Character_Fraqueza_Patch
+    {
+        private static void Prefix(Character __instance, HitData hit)
+        {
+            if (hit == null) return;
+            Character atacante = hit.GetAttacker();
+            if (atacante == null || !atacante.IsPlayer()) return;
+            SEMan se = __instance.GetSEMan();
+            if (se == null || !se.HaveStatusEffect(AnelEfeitos.HashFraqueza)) return;
+            hit.m_damage.Modify(AnelMagoPlugin.TankFraqueza.Value);
+        }
+    }
 }
