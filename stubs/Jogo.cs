@@ -16,6 +16,7 @@ public static class Jogo
 {
     public const float Quadro = 0.05f;
     private static StringBuilder capturado;
+    private static long quadros;
     private static readonly HashSet<string> efeitos = new();
     private static Shader lit, particula;
 
@@ -194,9 +195,10 @@ public static class Jogo
     // Um quadro do jogo.
     public static void RodarQuadro()
     {
+        // Contado em quadros, para a soma não acumular erro.
+        quadros++;
         Time.deltaTime = Quadro;
-        Time.time += Quadro;
-        Time.realtimeSinceStartup += Quadro;
+        Time.time = Time.realtimeSinceStartup = (float)(quadros / 20.0);
         Player.m_localPlayer?.Update();
         if (InventoryGui.IsVisible()) InventoryGui.instance.Update();
         foreach (var c in Character.GetAllCharacters())
@@ -233,7 +235,7 @@ public static class Jogo
 
     private static Character MaisPerto(string nome) =>
         Character.GetAllCharacters()
-            .Where(c => !c.IsPlayer() && !c.IsDead() && (nome == null || Utils.GetPrefabName(c.gameObject) == nome))
+            .Where(c => !c.IsPlayer() && !c.IsDead() && (nome == null ? !c.IsTamed() : Utils.GetPrefabName(c.gameObject) == nome))
             .OrderBy(c => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position))
             .FirstOrDefault() ?? throw new ArgumentException("nenhuma criatura " + nome);
 
