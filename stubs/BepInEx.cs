@@ -19,8 +19,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string nome, string versao) { GUID = guid; Name = nome; Version = versao; }
+        public BepInPlugin(string guid, string nome, string versao) { GUID = guid; Name = nome; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -247,7 +247,7 @@ public class Character : MonoBehaviour
     }
 
     public static List<Character> GetAllCharacters() =>
-        GameObject.cena.SelectMany(g => g.GetComponentsInChildren<Character>()).Where(c => !c.destruido).ToList();
+        GameObject.cena.SelectMany(g => g.GetComponentsInChildren<Character>()).ToList();
 
     public virtual bool IsPlayer() => false;
     public bool IsTamed() => m_tamed;

@@ -9,7 +9,6 @@ namespace UnityEngine
     public class Object
     {
         private string nome = "";
-        internal bool destruido;
         public virtual string name { get => nome; set => nome = value; }
 
         internal static readonly List<(Object obj, float quando)> agendados = new();
@@ -20,7 +19,6 @@ namespace UnityEngine
         {
             if (obj == null) return;
             if (t > 0f) { agendados.Add((obj, Time.time + t)); return; }
-            obj.destruido = true;
             if (obj is GameObject go)
             {
                 go.transform.SetParent(null);
@@ -48,8 +46,6 @@ namespace UnityEngine
             GameObject.cena.Add(novo);
             return novo;
         }
-
-        public static void DontDestroyOnLoad(Object obj) { }
     }
 
     public class ScriptableObject : Object
@@ -244,7 +240,6 @@ namespace UnityEngine
     public struct Bounds
     {
         public Vector3 center, extents;
-        public Vector3 size => extents * 2f;
     }
 
     public static class Mathf
@@ -309,12 +304,9 @@ namespace UnityEngine
     {
         public float distance;
         public Vector3 point;
-        public Collider collider;
     }
 
-    public class Collider : Component { }
-
-    public class BoxCollider : Collider
+    public class BoxCollider : Component
     {
         public Vector3 center;
         public Vector3 size = Vector3.one;
@@ -350,7 +342,7 @@ namespace UnityEngine
                 }
                 if (!cruza || (achou && entra >= hit.distance)) continue;
                 achou = true;
-                hit = new RaycastHit { distance = entra, point = origem + direcao * entra, collider = caixa };
+                hit = new RaycastHit { distance = entra, point = origem + direcao * entra };
             }
             return achou;
         }

@@ -13,7 +13,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1);
         public static Color black => new(0, 0, 0);
-        public static Color clear => new(0, 0, 0, 0);
         public static Color operator *(Color c, float k) => new(c.r * k, c.g * k, c.b * k, c.a * k);
 
         public static void RGBToHSV(Color c, out float h, out float s, out float v)
@@ -78,15 +77,13 @@ namespace UnityEngine
         }
 
         public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivo, float pixelsPorUnidade) => new() { texture = tex, rect = rect };
+        public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivo, float pixelsPorUnidade) => new() { texture = tex };
     }
 
     public class Mesh : Object
@@ -167,11 +164,9 @@ namespace UnityEngine
         public Color GetColor(string nome) => valores.TryGetValue(nome, out var v) ? (Color)v : Color.white;
         public void SetFloat(string nome, float v) => valores[nome] = v;
         public void SetInt(string nome, int v) => valores[nome] = (float)v;
-        public float GetFloat(string nome) => valores.TryGetValue(nome, out var v) ? (float)v : 0f;
         public void SetTexture(string nome, Texture t) => valores[nome] = t;
         public void EnableKeyword(string k) => palavras.Add(k);
         public void DisableKeyword(string k) => palavras.Remove(k);
-        public bool IsKeywordEnabled(string k) => palavras.Contains(k);
     }
 
     public class Renderer : Component
@@ -284,7 +279,6 @@ namespace UnityEngine
     public class Canvas : Behaviour
     {
         public RenderMode renderMode = RenderMode.WorldSpace;
-        public int sortingOrder;
     }
 
     public class RectTransform : Component

@@ -38,10 +38,11 @@ namespace AnelMago.Tests
                 Assert.Equal(AnelTextos.Descricao(classe), s.m_description);
                 Assert.Equal(1, s.m_maxStackSize);
                 var icone = s.m_icons[0].texture;
+                var pixels = icone.GetPixels();
                 Assert.Equal((128, 128), (icone.width, icone.height));
-                Assert.Equal(0f, icone.GetPixel(0, 0).a);
-                Assert.Equal(0f, icone.GetPixel(127, 127).a);
-                Color.RGBToHSV(icone.GetPixel(71, 37), out var matiz, out _, out _);
+                Assert.Equal(0f, pixels[0].a);
+                Assert.Equal(0f, pixels[128 * 128 - 1].a);
+                Color.RGBToHSV(pixels[37 * 128 + 71], out var matiz, out _, out _);
                 Color.RGBToHSV(AnelItens.Cor(classe), out var esperado, out _, out _);
                 Assert.InRange(matiz, esperado - 0.02f, esperado + 0.02f);
                 Assert.Equal("AnelMago_anel", prefab.GetComponentsInChildren<MeshFilter>(true).Single().sharedMesh.name);
