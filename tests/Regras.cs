@@ -28,7 +28,7 @@ namespace AnelMago.Tests
                 Assert.Null(AnelDrops.ClasseDoMob("a"));
                 AnelMagoPlugin.DropPrimeiroBoss.Value = 90f;
                 AnelMagoPlugin.DropAumento.Value = 15f;
-                Assert.Equal(105f - 15f, AnelDrops.Chance(0));
+                Assert.Equal(90f, AnelDrops.Chance(0));
                 Assert.Equal(100f, AnelDrops.Chance(1));
                 AnelMagoPlugin.DropPrimeiroBoss.Value = -50f;
                 Assert.Equal(0f, AnelDrops.Chance(2));
