@@ -48,9 +48,10 @@ public static class Dash
             distancia = Mathf.Max(0f, hit.distance - 0.8f);
 
         Vector3 destino = origem + direcao * distancia;
-        // The ground probe spans from 8 above to 52 below the target. If it finds no ground, the
-        // height of the starting point is kept.
-        if (Physics.Raycast(destino + Vector3.up * 8f, Vector3.down, out var chao, 60f, Mascara))
+        // The ground probe spans from 1 above the target, the height of the clear ray, to 52 below
+        // it, so a roof overhead is not taken for the ground. If it finds no ground, the height of
+        // the starting point is kept.
+        if (Physics.Raycast(destino + Vector3.up, Vector3.down, out var chao, 53f, Mascara))
             destino.y = chao.point.y + 0.1f;
 
         jogador.transform.position = destino;

@@ -169,13 +169,15 @@ public static class Sons
         }
 
         var propriedades = new[] { "_Color", "_TintColor", "_EmissionColor" };
+        var copias = obj.AddComponent<MateriaisTingidos>().Copias;
         foreach (var renderer in obj.GetComponentsInChildren<Renderer>(true))
         {
             // Reading materials gives per-renderer instances, so the prefab's shared materials are
-            // left untouched.
+            // left untouched. The instances are destroyed with the object.
             foreach (var m in renderer.materials)
             {
                 if (m == null) continue;
+                copias.Add(m);
                 foreach (var prop in propriedades)
                     if (m.HasProperty(prop))
                         m.SetColor(prop, Matiz(m.GetColor(prop), matiz));
@@ -250,5 +252,16 @@ public static class Sons
             catch { prefab = null; }
         }
         return prefab;
+    }
+}
+
+// Apaga, junto com o efeito, as cópias de material que o Tingir criou.
+public class MateriaisTingidos : MonoBehaviour
+{
+    public readonly List<Material> Copias = new();
+
+    private void OnDestroy()
+    {
+        foreach (var m in Copias) Destroy(m);
     }
 }

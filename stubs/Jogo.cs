@@ -293,6 +293,17 @@ public static class Jogo
                 Escrever("parede a " + N(d) + " m");
                 break;
             }
+            case "teto":
+            {
+                float h = Numero(a, 1, 3f);
+                var teto = new GameObject("teto") { layer = 3 };
+                teto.transform.position = p.transform.position + Vector3.up * h;
+                var caixa = teto.AddComponent<BoxCollider>();
+                caixa.center = new Vector3(0f, 0.25f, 0f);
+                caixa.size = new Vector3(60f, 0.5f, 60f);
+                Escrever("teto a " + N(h) + " m");
+                break;
+            }
             case "atacar":
             {
                 var alvo = MaisPerto(a[1]);

@@ -21,6 +21,8 @@ namespace UnityEngine
             if (t > 0f) { agendados.Add((obj, Time.time + t)); return; }
             if (obj is GameObject go)
             {
+                foreach (var mb in go.GetComponentsInChildren<MonoBehaviour>(true))
+                    mb.GetType().GetMethod("OnDestroy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(mb, null);
                 go.transform.SetParent(null);
                 GameObject.cena.Remove(go);
             }

@@ -127,6 +127,7 @@ namespace AnelMago.Tests
         {
             Vestir("Arqueiro");
             X("olhar 90");
+            X("teto 3");
             X("tecla Q");
             Assert.Equal("(12, 0.1, 0)", Eu.transform.position.ToString());
             X("criar Eikthyr");
