@@ -65,10 +65,7 @@ public static class Jogo
     private static void CriarMundo()
     {
         Chat.instance = new Chat();
-        var chao = new GameObject("chao") { layer = 2 };
-        var caixa = chao.AddComponent<BoxCollider>();
-        caixa.center = new Vector3(0, -0.5f, 0);
-        caixa.size = new Vector3(4000, 1, 4000);
+        Caixa("chao", 2, Vector3.zero, new Vector3(0, -0.5f, 0), new Vector3(4000, 1, 4000));
         Camera.main = new GameObject("Main Camera").AddComponent<Camera>();
 
         ZNetScene.instance = new ZNetScene();
@@ -231,6 +228,17 @@ public static class Jogo
         return texto;
     }
 
+    // Um sólido da cena (chão, parede, teto): uma caixa na camada dada.
+    private static GameObject Caixa(string nome, int camada, Vector3 posicao, Vector3 centro, Vector3 tamanho)
+    {
+        var go = new GameObject(nome) { layer = camada };
+        go.transform.position = posicao;
+        var caixa = go.AddComponent<BoxCollider>();
+        caixa.center = centro;
+        caixa.size = tamanho;
+        return go;
+    }
+
     private static float Numero(string[] a, int i, float padrao) => a.Length > i ? float.Parse(a[i], CultureInfo.InvariantCulture) : padrao;
 
     private static Character MaisPerto(string nome) =>
@@ -282,25 +290,17 @@ public static class Jogo
             case "parede":
             {
                 float d = Numero(a, 1, 5f);
-                var parede = new GameObject("parede") { layer = 3 };
                 var frente = Camera.main.transform.forward;
                 frente.y = 0f;
+                var parede = Caixa("parede", 3, p.transform.position + frente.normalized * (d + 0.25f), new Vector3(0f, 2f, 0f), new Vector3(10f, 4f, 0.5f));
                 parede.transform.rotation = Camera.main.transform.rotation;
-                parede.transform.position = p.transform.position + frente.normalized * (d + 0.25f);
-                var caixa = parede.AddComponent<BoxCollider>();
-                caixa.center = new Vector3(0f, 2f, 0f);
-                caixa.size = new Vector3(10f, 4f, 0.5f);
                 Escrever("parede a " + N(d) + " m");
                 break;
             }
             case "teto":
             {
                 float h = Numero(a, 1, 3f);
-                var teto = new GameObject("teto") { layer = 3 };
-                teto.transform.position = p.transform.position + Vector3.up * h;
-                var caixa = teto.AddComponent<BoxCollider>();
-                caixa.center = new Vector3(0f, 0.25f, 0f);
-                caixa.size = new Vector3(60f, 0.5f, 60f);
+                Caixa("teto", 3, p.transform.position + Vector3.up * h, new Vector3(0f, 0.25f, 0f), new Vector3(60f, 0.5f, 60f));
                 Escrever("teto a " + N(h) + " m");
                 break;
             }
