@@ -17,7 +17,6 @@ namespace AnelMago
         /// </summary>
         private const float RX = 47f, RY = 27f, RXI = 39f, RYI = 20f, H = 22f;
         private const float CYT = 11f, CYB = -11f;
-        private const float GIRO = 14f;
         /// <summary>
         /// Samples are divided by ESCALA, so the drawing comes out 13% larger than its units.
         /// </summary>
@@ -29,8 +28,7 @@ namespace AnelMago
         private const float PEDRA = 1.18f;
         private const float PCX = 0f, PCY = -27f; // centro da pedra no quad
         /// <summary>
-        /// Point the stone facets fan out from; Face uses the same (-1, 1), so both must change
-        /// together.
+        /// Point the stone facets fan out from.
         /// </summary>
         private const float PFX = -1f, PFY = 1f;
         /// <summary>
@@ -94,7 +92,7 @@ namespace AnelMago
                         }
                     // A fully transparent pixel is set to clear directly, avoiding a divide by
                     // zero.
-                    pixels[iy * N + ix] = soma > 0f ? new Color(somaR / soma, somaG / soma, somaB / soma, soma / 9f) : new Color(0f, 0f, 0f, 0f);
+                    pixels[iy * N + ix] = soma > 0f ? new Color(somaR / soma, somaG / soma, somaB / soma, soma / 9f) : Color.clear;
                 }
             }
             return pixels;
@@ -106,113 +104,113 @@ namespace AnelMago
             float nyi = y - CYB;
             float fora = Quad(x / RX) + Quad(ny / RY);
             float dentro = Quad(x / RXI) + Quad(ny / RYI);
-            float barraCima = Quad(x / RX) + Quad(nyi / RY);
-            float barraBaixo = Quad(x / RXI) + Quad(nyi / RYI);
+            float foraDeBaixo = Quad(x / RX) + Quad(nyi / RY);
+            float dentroDeBaixo = Quad(x / RXI) + Quad(nyi / RYI);
             int lado = 0; // 0 nada, 1 arco externo, 2 lado externo, 3 parede interna
             if (fora < 1)
             {
                 // Inside the opening the inner wall shows only outside the lower inner ellipse;
                 // elsewhere the hole stays transparent.
                 if (dentro >= 1) lado = 2;
-                else if (barraBaixo >= 1) lado = 3;
+                else if (dentroDeBaixo >= 1) lado = 3;
             }
-            else if (barraCima < 1 || (Mathf.Abs(x) < RX && y > CYB && y < CYT)) lado = 1;
+            else if (foraDeBaixo < 1 || (Mathf.Abs(x) < RX && y > CYB && y < CYT)) lado = 1;
             float qx = (x - PCX) / PEDRA, qy = (y - PCY) / PEDRA;
             int cara = Face(qx, qy);
             // A sample just outside the stone but inside the stone grown by ESCALA around its apex
             // belongs to the dark outline.
-            bool dalingua = cara < 0 && Face((qx - PFX) / ESCALA + PFX, (qy - PFY) / ESCALA + PFY) >= 0;
-            if (dalingua && lado == 0) dalingua = false; // lingua nunca aparece fora do anel
-            if (lado == 0 && cara < 0) return new Color(0f, 0f, 0f, 0f);
-            Color preenchimento = new Color(0f, 0f, 0f, 0f);
+            bool contorno = cara < 0 && Face((qx - PFX) / ESCALA + PFX, (qy - PFY) / ESCALA + PFY) >= 0;
+            if (contorno && lado == 0) contorno = false; // o contorno nunca aparece fora do anel
+            if (lado == 0 && cara < 0) return Color.clear;
+            Color preenchimento = Color.clear;
             // Rune edge colour: the stone colour 35% of the way to white.
-            Color destaque = Mistura(pedra, new Color(1f, 1f, 1f, 1f), 0.35f);
+            Color destaque = Mistura(pedra, Color.white, 0.35f);
             if (lado != 0)
             {
-                float dobra; float rx, ry;
-                float menorOnda = 999f;
-                bool nalingua = false;
-                float larguraT = 0f, alturaY = 0f;
+                float brilho; float rx, ry;
+                float menorDistancia = 999f;
+                bool naCorda = false;
+                float posicaoNaCorda = 0f, alturaY = 0f;
                 if (lado == 1)
                 {
                     // Clamping keeps Sqrt and Asin defined at the rim.
-                    float ang = Mathf.Clamp(x / RX, -1f, 1f);
-                    float raio = Mathf.Sqrt(1f - ang * ang);
+                    float seno = Mathf.Clamp(x / RX, -1f, 1f);
+                    float cosseno = Mathf.Sqrt(1f - seno * seno);
                     // Angle around the ring, used as the horizontal coordinate so runes follow the
                     // band.
-                    float ramo = Mathf.Asin(ang);
+                    float angulo = Mathf.Asin(seno);
                     // 0 at the band's lower edge, 1 at the opening's rim; at x = 0 that is y = -38
                     // to y = -16.
-                    float empena = (y - (CYT - RY * raio - H)) / H;
+                    float altura = (y - (CYT - RY * cosseno - H)) / H;
                     // Darker toward the right edge, never below 0.30 before the later factors.
-                    dobra = 0.30f + 0.70f * Mathf.Max(0, -0.45f * ang + 0.8f * raio);
-                    dobra *= 0.85f + 0.15f * empena;
-                    if (empena > 0.9f) dobra += 0.10f;
-                    rx = ramo * RX; ry = empena * H;
+                    brilho = 0.30f + 0.70f * Mathf.Max(0, -0.45f * seno + 0.8f * cosseno);
+                    brilho *= 0.85f + 0.15f * altura;
+                    if (altura > 0.9f) brilho += 0.10f;
+                    rx = angulo * RX; ry = altura * H;
                     for (int j = 0; j < FrenteOnde.Length; j++)
                     {
                         // Each rune spans 0.24 rad and the middle 60% of the band; 11.28 = 0.24 *
                         // RX and 13.2 = 0.6 * H turn the rune box into drawing units, and cos
                         // matches the on-screen width of that span, keeping strokes even.
-                        float dist = DistanciaDaRuna(FrenteRuna[j], (ramo - FrenteOnde[j]) / 0.24f + 0.5f, (empena - 0.2f) / 0.6f, 11.28f * Mathf.Cos(FrenteOnde[j]), 13.2f);
-                        if (dist < menorOnda) menorOnda = dist;
+                        float dist = DistanciaDaRuna(FrenteRuna[j], (angulo - FrenteOnde[j]) / 0.24f + 0.5f, (altura - 0.2f) / 0.6f, 11.28f * Mathf.Cos(FrenteOnde[j]), 13.2f);
+                        if (dist < menorDistancia) menorDistancia = dist;
                     }
                     // Runs from -1 to 1 across the band; outside that range the band is not drawn.
-                    float tirante = (Mathf.Abs(ramo) - CordaOnde) / CordaLargura;
-                    if (Mathf.Abs(tirante) < 1f) { nalingua = true; larguraT = tirante; alturaY = empena * H; }
+                    float corda = (Mathf.Abs(angulo) - CordaOnde) / CordaLargura;
+                    if (Mathf.Abs(corda) < 1f) { naCorda = true; posicaoNaCorda = corda; alturaY = altura * H; }
                 }
                 else if (lado == 2)
                 {
-                    float ramo = Mathf.Atan2(x / RX, -(y - CYT) / RY);
-                    dobra = 0.78f - 0.14f * (x / RX) + (y < CYT ? 0.08f : -0.06f);
+                    float angulo = Mathf.Atan2(x / RX, -(y - CYT) / RY);
+                    brilho = 0.78f - 0.14f * (x / RX) + (y < CYT ? 0.08f : -0.06f);
                     // The offset gives this face a noise pattern different from the front's; the
                     // +500 on the inner wall does the same.
                     rx = x; ry = y + 200f;
-                    float tirante = (Mathf.Abs(ramo) - CordaOnde) / CordaLargura;
-                    if (Mathf.Abs(tirante) < 1f) { nalingua = true; larguraT = tirante; alturaY = Mathf.Sqrt(fora) * 40f; }
+                    float corda = (Mathf.Abs(angulo) - CordaOnde) / CordaLargura;
+                    if (Mathf.Abs(corda) < 1f) { naCorda = true; posicaoNaCorda = corda; alturaY = Mathf.Sqrt(fora) * 40f; }
                 }
                 else
                 {
-                    float ang = Mathf.Clamp(x / RXI, -1f, 1f);
-                    float raio = Mathf.Sqrt(1f - ang * ang);
-                    float ramo = Mathf.Asin(ang);
-                    float bucho = (CYT + RYI * raio - y) / H;
+                    float seno = Mathf.Clamp(x / RXI, -1f, 1f);
+                    float cosseno = Mathf.Sqrt(1f - seno * seno);
+                    float angulo = Mathf.Asin(seno);
+                    float profundidade = (CYT + RYI * cosseno - y) / H;
                     // The inner wall is lit from the opposite side to the front and darkens with
                     // depth.
-                    dobra = (0.16f + 0.42f * Mathf.Max(0, 0.45f * ang + 0.8f * raio)) * (1f - 0.35f * bucho);
-                    if (bucho < 0.08f) dobra += 0.05f;
-                    rx = ramo * RXI + 500f; ry = bucho * H;
+                    brilho = (0.16f + 0.42f * Mathf.Max(0, 0.45f * seno + 0.8f * cosseno)) * (1f - 0.35f * profundidade);
+                    if (profundidade < 0.08f) brilho += 0.05f;
+                    rx = angulo * RXI + 500f; ry = profundidade * H;
                     for (int j = 0; j < DentroOnde.Length; j++)
                     {
-                        // Runes here span 0.30 rad and bucho 0.16 to 0.72, flipped to stand
+                        // Runes here span 0.30 rad and profundidade 0.16 to 0.72, flipped to stand
                         // upright; 11.7 = 0.30 * RXI and 12.32 = 0.56 * H.
-                        float dist = DistanciaDaRuna(DentroRuna[j], (ramo - DentroOnde[j]) / 0.30f + 0.5f, 1f - (bucho - 0.16f) / 0.56f, 11.7f * Mathf.Cos(DentroOnde[j]), 12.32f);
-                        if (dist < menorOnda) menorOnda = dist;
+                        float dist = DistanciaDaRuna(DentroRuna[j], (angulo - DentroOnde[j]) / 0.30f + 0.5f, 1f - (profundidade - 0.16f) / 0.56f, 11.7f * Mathf.Cos(DentroOnde[j]), 12.32f);
+                        if (dist < menorDistancia) menorDistancia = dist;
                     }
                 }
                 // Grain: each 3x3 block scales its shading by 0.89 to 1.11.
-                dobra *= 0.89f + 0.22f * Acaso(Mathf.Floor(rx / 3f), Mathf.Floor(ry / 3f));
-                if (nalingua)
+                brilho *= 0.89f + 0.22f * Acaso(Mathf.Floor(rx / 3f), Mathf.Floor(ry / 3f));
+                if (naCorda)
                 {
-                    // alturaL runs 0 to 2; its floor splits the band into two halves and
-                    // fundoLingua is the position inside one.
-                    float alturaL = larguraT + 1f;
-                    float pregaLingua = Mathf.Floor(alturaL);
-                    float fundoLingua = alturaL - pregaLingua;
+                    // posicao runs 0 to 2; its floor splits the band into two halves and
+                    // naMetade is the position inside one.
+                    float posicao = posicaoNaCorda + 1f;
+                    float metade = Mathf.Floor(posicao);
+                    float naMetade = posicao - metade;
                     // Bevel: each half is 1.0 at its middle and 0.6 at its edges.
-                    float chanfro = 0.6f + 0.4f * Mathf.Sin(fundoLingua * Mathf.PI);
+                    float chanfro = 0.6f + 0.4f * Mathf.Sin(naMetade * Mathf.PI);
                     // The stripes lean in opposite directions on the two halves.
-                    float inclinamento = 0.74f + 0.26f * Mathf.Sin(alturaY * 0.85f + (pregaLingua == 0 ? fundoLingua : -fundoLingua) * 3.2f);
-                    float belezaLingua = Mathf.Clamp(dobra * 1.5f, 0.38f, 1.05f) * chanfro * inclinamento;
-                    preenchimento = new Color(0.62f * belezaLingua, 0.44f * belezaLingua, 0.25f * belezaLingua, 1f);
+                    float listras = 0.74f + 0.26f * Mathf.Sin(alturaY * 0.85f + (metade == 0 ? naMetade : -naMetade) * 3.2f);
+                    float brilhoDaCorda = Mathf.Clamp(brilho * 1.5f, 0.38f, 1.05f) * chanfro * listras;
+                    preenchimento = new Color(0.62f * brilhoDaCorda, 0.44f * brilhoDaCorda, 0.25f * brilhoDaCorda, 1f);
                 }
                 else
                 {
-                    preenchimento = new Color(0.36f * dobra, 0.40f * dobra, 0.47f * dobra, 1f);
+                    preenchimento = new Color(0.36f * brilho, 0.40f * brilho, 0.47f * brilho, 1f);
                     // Rune strokes get up to 92% highlight within 0.05 units, fading to none at
                     // 1.05; the stone-coloured halo reaches 3.5 units at up to 22%.
-                    float aresta = Mathf.Clamp01(1.05f - menorOnda);
-                    float halo = Mathf.Clamp01(1f - menorOnda / 3.5f) * 0.22f;
+                    float aresta = Mathf.Clamp01(1.05f - menorDistancia);
+                    float halo = Mathf.Clamp01(1f - menorDistancia / 3.5f) * 0.22f;
                     preenchimento = Mistura(preenchimento, pedra, halo);
                     preenchimento = Mistura(preenchimento, destaque, aresta * 0.92f);
                     if (lado != 3)
@@ -223,7 +221,7 @@ namespace AnelMago
                         preenchimento = Mistura(preenchimento, pedra, Mathf.Clamp01((1.45f - raioRelevo) / 0.45f) * 0.45f);
                     }
                     // The outline overrides all shading computed above.
-                    if (dalingua) preenchimento = new Color(pedra.r * 0.22f, pedra.g * 0.22f, pedra.b * 0.25f, 1f);
+                    if (contorno) preenchimento = new Color(pedra.r * 0.22f, pedra.g * 0.22f, pedra.b * 0.25f, 1f);
                 }
             }
             if (cara >= 0)
@@ -277,20 +275,20 @@ namespace AnelMago
         }
 
         /// <summary>
-        /// Splits the stone into a fan of triangles from (-1, 1) to consecutive vertices and
+        /// Splits the stone into a fan of triangles from (PFX, PFY) to consecutive vertices and
         /// returns the first that holds the point, or -1.
         /// </summary>
         private static int Face(float qx, float qy)
         {
             // Quick reject; this box must enclose every vertex in PedraX and PedraY.
-            if (qx < -10f || qx > 10f || qy < -15f || qy > GIRO) return -1;
+            if (qx < -10f || qx > 10f || qy < -15f || qy > 14f) return -1;
             int n = PedraX.Length;
             for (int i = 0; i < n; i++)
             {
                 int j = (i + 1) % n;
-                float e0 = Lado(qx, qy, -1f, 1f, PedraX[i], PedraY[i]);
+                float e0 = Lado(qx, qy, PFX, PFY, PedraX[i], PedraY[i]);
                 float e1 = Lado(qx, qy, PedraX[i], PedraY[i], PedraX[j], PedraY[j]);
-                float e2 = Lado(qx, qy, PedraX[j], PedraY[j], -1f, 1f);
+                float e2 = Lado(qx, qy, PedraX[j], PedraY[j], PFX, PFY);
                 // Needs the vertices counterclockwise; in the other order no triangle passes all
                 // three tests.
                 if (e0 >= 0 && e1 >= 0 && e2 >= 0) return i;
@@ -401,8 +399,8 @@ namespace AnelMago
         private static Mesh CriarAnel(float raio)
         {
             // The band's cross-section is an ellipse 0.13 * raio across and 0.36 * raio tall.
-            float corte = raio * 0.13f;
-            float corde = raio * 0.36f;
+            float meiaLargura = raio * 0.13f;
+            float meiaAltura = raio * 0.36f;
             // First and last steps both land on angle 0 and 2π, so seams get duplicate vertices
             // and UVs run cleanly from 0 to 1.
             const int ANEL = 29;
@@ -413,8 +411,8 @@ namespace AnelMago
             Vector3[] vertices = new Vector3[vertsAnel + 24];
             Vector3[] normais = new Vector3[vertices.Length];
             Vector2[] uvs = new Vector2[vertices.Length];
-            // 28 * 10 quads * 6 indices = 1680; change this together with ANEL or CIRCULO.
-            int[] tris = new int[1680];
+            // 28 * 10 quads * 6 indices = 1680.
+            int[] tris = new int[(ANEL - 1) * (CIRCULO - 1) * 6];
             int[] trisPonte = new int[24];
             for (int i = 0; i < ANEL; i++)
             {
@@ -422,14 +420,14 @@ namespace AnelMago
                 float cosAng = Mathf.Cos(ang), sinAng = Mathf.Sin(ang);
                 for (int j = 0; j < CIRCULO; j++)
                 {
-                    float ferrula = j / (float)(CIRCULO - 1) * Mathf.PI * 2f;
-                    float cosF = Mathf.Cos(ferrula), sinF = Mathf.Sin(ferrula);
+                    float angSecao = j / (float)(CIRCULO - 1) * Mathf.PI * 2f;
+                    float cosSecao = Mathf.Cos(angSecao), sinSecao = Mathf.Sin(angSecao);
                     int idx = i * CIRCULO + j;
-                    float ponto = raio + corte * cosF;
-                    vertices[idx] = new Vector3(ponto * cosAng, corde * sinF, ponto * sinAng);
-                    // Ellipse normal: the gradient (cosF / corte, sinF / corde) scaled by corte *
-                    // corde.
-                    normais[idx] = new Vector3(cosF * cosAng * corde, sinF * corte, cosF * sinAng * corde).normalized;
+                    float distancia = raio + meiaLargura * cosSecao;
+                    vertices[idx] = new Vector3(distancia * cosAng, meiaAltura * sinSecao, distancia * sinAng);
+                    // Ellipse normal: the gradient (cosSecao / meiaLargura, sinSecao / meiaAltura) scaled
+                    // by meiaLargura * meiaAltura.
+                    normais[idx] = new Vector3(cosSecao * cosAng * meiaAltura, sinSecao * meiaLargura, cosSecao * sinAng * meiaAltura).normalized;
                     uvs[idx] = new Vector2(i / (float)(ANEL - 1), j / (float)(CIRCULO - 1));
                 }
             }
@@ -448,29 +446,29 @@ namespace AnelMago
             }
             // The bridge centre sits on the band's outer edge at +x; two apexes above and below
             // and four points around form an octahedron.
-            Vector3 centroPonte = new Vector3(raio + corte, 0f, 0f);
-            float larguraBaixo = raio * 0.34f;
-            float alturaBaixo = raio * 0.48f;
+            Vector3 centroPonte = new Vector3(raio + meiaLargura, 0f, 0f);
+            float larguraPonte = raio * 0.34f;
+            float alturaPonte = raio * 0.48f;
             float espessura = raio * 0.26f;
-            Vector3 baixo = centroPonte + new Vector3(0f, alturaBaixo, 0f);
-            Vector3 meio = centroPonte - new Vector3(0f, alturaBaixo, 0f);
-            Vector3[] baixoArredondado =
+            Vector3 topo = centroPonte + new Vector3(0f, alturaPonte, 0f);
+            Vector3 fundo = centroPonte - new Vector3(0f, alturaPonte, 0f);
+            Vector3[] cinturaPonte =
             {
-                centroPonte + new Vector3(larguraBaixo, 0f, 0f),
+                centroPonte + new Vector3(larguraPonte, 0f, 0f),
                 centroPonte + new Vector3(0f, 0f, espessura),
-                centroPonte - new Vector3(larguraBaixo, 0f, 0f),
+                centroPonte - new Vector3(larguraPonte, 0f, 0f),
                 centroPonte - new Vector3(0f, 0f, espessura)
             };
             int inicioPonte = vertsAnel;
-            int ponte = 0;
+            int indicePonte = 0;
             for (int i = 0; i < 4; i++)
             {
-                Vector3 atual = baixoArredondado[i];
-                Vector3 seguinte = baixoArredondado[(i + 1) % 4];
+                Vector3 atual = cinturaPonte[i];
+                Vector3 seguinte = cinturaPonte[(i + 1) % 4];
                 // Triangulo fixes the winding itself, so the order of atual and seguinte doesn't
                 // matter.
-                inicioPonte = Triangulo(vertices, normais, uvs, trisPonte, ref ponte, inicioPonte, baixo, atual, seguinte, centroPonte);
-                inicioPonte = Triangulo(vertices, normais, uvs, trisPonte, ref ponte, inicioPonte, meio, seguinte, atual, centroPonte);
+                inicioPonte = Triangulo(vertices, normais, uvs, trisPonte, ref indicePonte, inicioPonte, topo, atual, seguinte, centroPonte);
+                inicioPonte = Triangulo(vertices, normais, uvs, trisPonte, ref indicePonte, inicioPonte, fundo, seguinte, atual, centroPonte);
             }
             Mesh mesh = new Mesh();
             mesh.name = "AnelMago_anel";

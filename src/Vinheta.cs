@@ -22,7 +22,7 @@ public static class Player_Vinheta_Patch
         if (Assassino.Ligado) forca = AnelMagoPlugin.AssassinoEscuridao.Value;
         else if (Berserk.Ligado)
         {
-            cor = new Color(1f, 0f, 0f);
+            cor = Color.red;
             forca = AnelMagoPlugin.BerserkVermelho.Value;
         }
         if (forca <= 0f)

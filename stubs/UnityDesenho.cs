@@ -13,6 +13,8 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1);
         public static Color black => new(0, 0, 0);
+        public static Color red => new(1, 0, 0);
+        public static Color clear => new(0, 0, 0, 0);
         public static Color operator *(Color c, float k) => new(c.r * k, c.g * k, c.b * k, c.a * k);
 
         public static void RGBToHSV(Color c, out float h, out float s, out float v)
