@@ -324,12 +324,12 @@ namespace AnelMago
             // segurança: tira os status das habilidades se você não estiver usando o anel certo (troca de anel no meio)
             if (EterInfinito.Ativo || Dash.EfeitoAtivo || Assassino.Ligado || Tank.Ligado || Berserk.Ligado)
             {
-                string atualDoJ = AnelEstado.ClasseEquipada(__instance);
-                if (EterInfinito.Ativo && atualDoJ != "Mago") EterInfinito.Encerrar(__instance);
-                if (Dash.EfeitoAtivo && atualDoJ != "Arqueiro") Dash.Encerrar(__instance);
-                if (Assassino.Ligado && atualDoJ != "Assassino") Assassino.Encerrar(__instance);
-                if (Tank.Ligado && atualDoJ != "Tank") Tank.Encerrar(__instance);
-                if (Berserk.Ligado && atualDoJ != "Guerreiro") Berserk.Encerrar(__instance);
+                string equipada = AnelEstado.ClasseEquipada(__instance);
+                if (EterInfinito.Ativo && equipada != "Mago") EterInfinito.Encerrar(__instance);
+                if (Dash.EfeitoAtivo && equipada != "Arqueiro") Dash.Encerrar(__instance);
+                if (Assassino.Ligado && equipada != "Assassino") Assassino.Encerrar(__instance);
+                if (Tank.Ligado && equipada != "Tank") Tank.Encerrar(__instance);
+                if (Berserk.Ligado && equipada != "Guerreiro") Berserk.Encerrar(__instance);
             }
 
             // The key is only read when no text field or menu could also be using it.

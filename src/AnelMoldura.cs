@@ -92,16 +92,16 @@ namespace AnelMago
         /// </summary>
         static bool Definir(object el, bool ligar)
         {
-            GameObject cor = null;
+            GameObject quadro = null;
             Behaviour comp = null;
             if (campoEquipado != null)
             {
                 var valor = campoEquipado.GetValue(el);
                 comp = valor as Behaviour;
                 var c = valor as Component;
-                cor = c != null ? c.gameObject : valor as GameObject;
+                quadro = c != null ? c.gameObject : valor as GameObject;
             }
-            if (cor == null && campoObjeto != null)
+            if (quadro == null && campoObjeto != null)
             {
                 var go = campoObjeto.GetValue(el) as GameObject;
                 if (go != null)
@@ -109,23 +109,23 @@ namespace AnelMago
                     var moldura = go.transform.Find("equiped");
                     if (moldura != null)
                     {
-                        cor = moldura.gameObject;
+                        quadro = moldura.gameObject;
                     }
                 }
             }
-            if (cor == null)
+            if (quadro == null)
             {
                 return false;
             }
             if (comp == null)
             {
-                comp = cor.GetComponent<Behaviour>();
+                comp = quadro.GetComponent<Behaviour>();
             }
             // The GameObject is only ever activated here. Hiding the frame relies on disabling the
             // Behaviour, so without one, ligar=false changes nothing.
-            if (ligar && !cor.activeSelf)
+            if (ligar && !quadro.activeSelf)
             {
-                cor.SetActive(true);
+                quadro.SetActive(true);
             }
             // Comparing before writing keeps the per-frame pass from reassigning enabled on every
             // call.

@@ -7,7 +7,7 @@ namespace AnelMago
     // Qual anel nasce na morte de cada boss.
     public static class AnelDrops
     {
-        // posicao do boss na lista BossesEAneis, ou -1 se nao for boss
+        // posicao do boss na lista OrdemDosBosses, ou -1 se nao for boss
         public static int OrdemDoBoss(string nomeDoPrefab)
         {
             // Groups are separated by commas; names in one group, split by '|', share its
@@ -15,8 +15,8 @@ namespace AnelMago
             string[] lista = (AnelMagoPlugin.DropBosses.Value ?? "").Split(',');
             for (int i = 0; i < lista.Length; i++)
             {
-                foreach (string achado in lista[i].Split('|'))
-                    if (string.Equals(achado.Trim(), nomeDoPrefab, StringComparison.OrdinalIgnoreCase))
+                foreach (string nome in lista[i].Split('|'))
+                    if (string.Equals(nome.Trim(), nomeDoPrefab, StringComparison.OrdinalIgnoreCase))
                         return i;
             }
             return -1;
@@ -39,9 +39,9 @@ namespace AnelMago
             {
                 // Entries look like prefab:class; anything without exactly one ':' is skipped, and
                 // the first match wins.
-                string[] ligado = par.Split(':');
-                if (ligado.Length == 2 && string.Equals(ligado[0].Trim(), nomeDoPrefab, StringComparison.OrdinalIgnoreCase))
-                    return ligado[1].Trim();
+                string[] partes = par.Split(':');
+                if (partes.Length == 2 && string.Equals(partes[0].Trim(), nomeDoPrefab, StringComparison.OrdinalIgnoreCase))
+                    return partes[1].Trim();
             }
             return null;
         }

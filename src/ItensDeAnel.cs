@@ -61,7 +61,7 @@ namespace AnelMago
                     CustomItem item;
                     if (AnelMagoPlugin.Receitas.Value)
                     {
-                        var rendido = new ItemConfig
+                        var config = new ItemConfig
                         {
                             Name = AnelTextos.NomeDoAnel(Classes[i]),
                             Description = AnelTextos.Descricao(Classes[i]),
@@ -75,7 +75,7 @@ namespace AnelMago
                         };
                         // The prefab name "Anel" plus the class is what AnelEstado.Classe parses
                         // back.
-                        item = new CustomItem("Anel" + Classes[i], "CrownJewel", rendido);
+                        item = new CustomItem("Anel" + Classes[i], "CrownJewel", config);
                     }
                     else
                     {
