@@ -59,7 +59,7 @@ namespace AnelMago
         {
             SEMan seMan = jogador.GetSEMan();
             if (seMan == null) return;
-            seMan.AddStatusEffect(Hash(classe), true, 0, 0f, unchecked((short)-1));
+            seMan.AddStatusEffect(Hash(classe), true, 0, 0f, -1);
         }
 
         public static void Remover(Player jogador, string classe)

@@ -160,8 +160,8 @@ namespace AnelMago
     {
         public static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
-            return HarmonyLib.AccessTools.GetDeclaredMethods(typeof(Humanoid))
-                .Where(m => m.Name == "UseItem").Cast<System.Reflection.MethodBase>();
+            return AccessTools.GetDeclaredMethods(typeof(Humanoid))
+                .Where(m => m.Name == "UseItem");
         }
 
         /// <summary>

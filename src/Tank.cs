@@ -60,7 +60,6 @@ namespace AnelMago
         private static void Enfraquecer(Player jogador)
         {
             float raio = AnelMagoPlugin.TankRaio.Value;
-            int fraqueza = AnelEfeitos.HashFraqueza;
             int n = 0;
             foreach (Character c in Character.GetAllCharacters())
             {
@@ -73,7 +72,7 @@ namespace AnelMago
                 {
                     SEMan se = c.GetSEMan();
                     if (se == null) continue;
-                    se.AddStatusEffect(fraqueza, true, 0, 0f, -1);
+                    se.AddStatusEffect(AnelEfeitos.HashFraqueza, true, 0, 0f, -1);
                     Sons.SoVisual("Fraqueza", c.GetCenterPoint());
                     n++;
                 }
